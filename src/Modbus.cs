@@ -60,6 +60,7 @@ namespace ModbusLib
         protected Queue<short> m_queueQByteToWaitRead = new Queue<short>();
         protected Queue<short> m_queueQByteToWaitWrite = new Queue<short>();
         protected ushort m_nOffsetAddress = 40001; //indice de départ des adresses de registres de mémoires interne de l'automate
+        protected string m_sDiscoverAddress = "255.255.255.255"; // adresse de destination de la requête de découverte des cartes TAC
         protected bool m_bCommunicating = false;
         public ModbusType m_modbusType = ModbusType.UNDEFINED;
 
@@ -441,6 +442,15 @@ namespace ModbusLib
         public void SetOffsetAddress(ushort nOffsetAddress)
         {
             m_nOffsetAddress = nOffsetAddress;
+        }
+
+        /// <summary>
+        /// Method to change the address the discovery request is sent to
+        /// </summary>
+        /// <param name="sDiscoverAddress">New destination address (default 255.255.255.255)</param>
+        public void SetDiscoverAddress(string sDiscoverAddress)
+        {
+            m_sDiscoverAddress = sDiscoverAddress;
         }
 
 

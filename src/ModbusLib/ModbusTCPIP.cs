@@ -37,7 +37,7 @@ namespace ModbusLib
         }
         ~ModbusTCPIP()
         {
-            if (m_threadDiscoverThread != null) m_threadDiscoverThread.Abort();
+            if (m_threadDiscoverThread != null) m_threadDiscoverThread.Join();
         }
 
         public override Int16 Initialize(string sAddressHost, Int32 nPort, Boolean bKeepAddress, UInt16[] arSlaveAddress = null)
@@ -818,7 +818,7 @@ namespace ModbusLib
         }
         public override void Discover(bool bStartOrStop)
         {
-            if (m_threadDiscoverThread != null) m_threadDiscoverThread.Abort();
+            if (m_threadDiscoverThread != null) m_threadDiscoverThread.Join();
             if (bStartOrStop)
             {
                 m_threadDiscoverThread = new System.Threading.Thread(this.DiscoverThread);
@@ -849,7 +849,7 @@ namespace ModbusLib
 
                 discoverUDPclient = new System.Net.Sockets.UdpClient();
                 discoverUDPclient.Client.ReceiveTimeout = 500; // msec
-                discoverUDPclient.Send(bytesDiscoverUDP, bytesDiscoverUDP.Length, "255.255.255.255", 65000);
+                discoverUDPclient.Send(bytesDiscoverUDP, bytesDiscoverUDP.Length, m_sDiscoverAddress, 65000);
 
                 System.Net.IPEndPoint RemoteIpEndPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
                 while (true)
