@@ -288,7 +288,7 @@ namespace ModbusLib
                 m_bCommunicating = false;
                 while (m_bThreadRun && bResetTcpConnection && (arSlaveAddress == null || m_socket.IsBound))
                 {
-                    if ((!m_socket.Connected || !m_socket.IsBound))
+                    if ((!m_socket.Connected && arSlaveAddress == null) || !m_socket.IsBound)
                     {
                         try
                         {
@@ -320,7 +320,7 @@ namespace ModbusLib
                         }
                     }
 
-                    if (!m_socket.Connected || !m_socket.IsBound)
+                    if ((!m_socket.Connected && arSlaveAddress == null) || !m_socket.IsBound)
                     {
                         modbusEventHandler.ComLogEvent(DateTime.Now.ToLongTimeString()
         + " " + error + "\n");
@@ -642,6 +642,7 @@ namespace ModbusLib
                                         }
 
                                         answer_from_previous_cycle = EchoReadReg((UInt16)nServerAddress, (Int16)functionCodeInPack, list, counter);
+                                        modbusEventHandler.ComDataReadFromMasterEvent(nServerAddress);
 
                                         break;
 
@@ -689,7 +690,7 @@ namespace ModbusLib
                                     case 16:
                                         try
                                         {
-                                            status = m_socketClient.Receive(arrByteFromPort, status, (Int16)(arrByteFromPort.Length - status), System.Net.Sockets.SocketFlags.None);
+                                            status = m_socketClient.Receive(arrByteFromPort, status, 5, System.Net.Sockets.SocketFlags.None);
                                         }
                                         catch (System.ArgumentNullException excArgNull)
                                         {
@@ -718,11 +719,11 @@ namespace ModbusLib
                                         }
                                         if (status < 0) break;
 
-                                        UInt16 nStartReg16 = (UInt16)(arrByteFromPort[INDEX_DEVICE_ADDRESS + 2] * 256 + arrByteFromPort[INDEX_DEVICE_ADDRESS + 3]);
+                                        UInt16 nStartReg16 = (UInt16)(arrByteFromPort[INDEX_DEVICE_ADDRESS + 3] * 256 + arrByteFromPort[INDEX_DEVICE_ADDRESS + 4]);
 
                                         Dictionary<int, int> recvals16 = new Dictionary<int, int>();
                                         Int16 width = 0;
-                                        width += arrByteFromPort[INDEX_DEVICE_ADDRESS + 6];
+                                        width += arrByteFromPort[INDEX_DEVICE_ADDRESS + 7];
 
                                         byte[] newarrByteFromPort = new byte[7 + width + 2];
                                         for (Int16 iii = 0; iii <= 6; iii++)
@@ -767,7 +768,7 @@ namespace ModbusLib
                                             for (Int16 iCntRegOfAns = 0; iCntRegOfAns < width; iCntRegOfAns += 2)
                                             {
                                                 UInt16 reg = (UInt16)(arrByteFromPort[7 + iCntRegOfAns] * 256
-                                                        + arrByteFromPort[INDEX_DEVICE_ADDRESS + 7 + iCntRegOfAns + 1]);
+                                                        + arrByteFromPort[7 + iCntRegOfAns + 1]);
                                                 int keyForRecVal = Modbus.GetKeyForRecVal((UInt16)nServerAddress,
                                                     m_nOffsetAddress + nStartReg16 + iCntRegOfAns / 2);
                                                 recvals16.Add(keyForRecVal, reg);
