@@ -41,6 +41,10 @@ namespace ModbusLib
             {
                 modbus = new ModbusTCPIP();
             }
+            else if (modbusType == ModbusType.SIM)
+            {
+                modbus = new ModbusSim(null);
+            }
 
             if (modbus != null)
             {

@@ -22,7 +22,7 @@ namespace ModbusLib
         /// <param name="sFile"></param>
         public void LoadParSim(string sFile)
         {
-            using (System.IO.FileStream fileStream = new System.IO.FileStream(sFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None))
+            using (System.IO.FileStream fileStream = new System.IO.FileStream(sFile, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Read, System.IO.FileShare.None))
             {
                 while (true)
                 {
@@ -63,6 +63,37 @@ namespace ModbusLib
             m_sDirWork = sDirWork;
             m_mapRegisterToValueSim.Clear();
             LoadParSim(m_sDirWork + "\\par.bin");
+            return 1;
+        }
+
+        public override short Initialize(string sAddressHost, int nPort, bool bKeepAddress, ushort[] arSlaveAddress = null)
+        {
+            return Initialize(sAddressHost, nPort, bKeepAddress, arSlaveAddress, "");
+        }
+
+        /// <summary>
+        /// Lecture de registres : les valeurs viennent de l'équipement simulé
+        /// </summary>
+        public override int ReadReg(ushort nAddress, ushort nStartReg, short nQReg, short nFunctionCode = 3)
+        {
+            UpdateReadRequestInfo(nAddress, nStartReg, nQReg);
+            List<ushort> listVals = BuildValuesToEchoRead((ushort)(nStartReg - m_nOffsetAddress), nFunctionCode, (ushort)nQReg);
+            Dictionary<int, int> mapRegValRec = new Dictionary<int, int>();
+            for (short i = 0; i < nQReg; i++)
+                mapRegValRec.Add(GetKeyForRecVal(nAddress, nStartReg + i), listVals[i]);
+            m_modbusEventHandler.ComDataRxEvent(mapRegValRec, nFunctionCode);
+            return 1;
+        }
+
+        /// <summary>
+        /// Ecriture d'un registre sur l'équipement simulé, puis sa confirmation
+        /// </summary>
+        public override int WriteReg(ushort nAddress, ushort nReg, short nValue)
+        {
+            // Ecriture en attente comme dans Modbus.WriteReg (ModbusTCPIP.WriteReg n'y arrive pas sans thread)
+            m_mapRegisterWriting[GetKeyForRecVal(nAddress, nReg)] = nValue;
+            WriteValueSim(nReg, (ushort)nValue, nAddress);
+            m_modbusEventHandler.ComWriteDoneEvent(nReg, nAddress);
             return 1;
         }
 
