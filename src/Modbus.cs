@@ -472,8 +472,10 @@ namespace ModbusLib
             bool bRegisterValueReceived = true;
             lock (m_lock)
             {
-                if (m_mapRegValRec.ContainsKey(GetKeyForRecVal(nAddress, nRegister)))
+                if (!bFromMaster && m_mapRegValRec.ContainsKey(GetKeyForRecVal(nAddress, nRegister)))
                     nValue = (short)m_mapRegValRec[GetKeyForRecVal(nAddress, nRegister)];
+                else if (bFromMaster && m_mapRegValRecFromMaster.ContainsKey(GetKeyForRecVal(nAddress, nRegister)))
+                    nValue = (short)m_mapRegValRecFromMaster[GetKeyForRecVal(nAddress, nRegister)];
                 else if (bCheckWriting &&
                          m_mapRegisterWriting.ContainsKey(GetKeyForRecVal(nAddress, nRegister)))
                     nValue = m_mapRegisterWriting[GetKeyForRecVal(nAddress, nRegister)];

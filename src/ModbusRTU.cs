@@ -496,9 +496,17 @@ namespace ModbusLib
                                         lock (m_lock)
                                         {
                                             if (nCodeFunction != 4 && m_listRegValRecSlave.Count > 0)
+                                            {
                                                 mapRegToAddressRead = m_listRegValRecSlave[0];
+                                                if (m_bClearSlaveDataAfterRead)
+                                                    m_listRegValRecSlave.RemoveAt(0);
+                                            }
                                             else if (m_listInputValRecSlave.Count > 0)
+                                            {
                                                 mapRegToAddressRead = m_listInputValRecSlave[0];
+                                                if (m_bClearSlaveDataAfterRead)
+                                                    m_listInputValRecSlave.RemoveAt(0);
+                                            }
                                         }
                                         for (short i = 0; i < nQByte; i++)
                                         {

@@ -88,6 +88,18 @@ namespace ModbusLib.Tests
                 m_queueEvents.OfType<ComWriteMultiFromMasterEventArgs>().First().mapRegValRec);
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void SlaveClearsDataAfterReadWhenAsked(bool bClearSlaveDataAfterRead)
+        {
+            m_modbus.ClearSlaveDataAfterRead(bClearSlaveDataAfterRead);
+            m_modbus.SetRegSlaveValue(1, 5, 123, 4);
+
+            Assert.Equal(new byte[] { 1, 4, 2, 0, 123 }, Exchange(7, false, 1, 4, 0, 5, 0, 1).Take(5));
+            Assert.Equal(new byte[] { 1, 4, 2, 0, (byte)(bClearSlaveDataAfterRead ? 0 : 123) }, Exchange(7, false, 1, 4, 0, 5, 0, 1).Take(5));
+        }
+
         [Fact]
         public void SlaveRejectsBadCrcAndOtherAddresses()
         {

@@ -78,6 +78,18 @@ namespace ModbusLib.Tests
                 m_queueEvents.OfType<ComWriteMultiFromMasterEventArgs>().First().mapRegValRec);
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void SlaveClearsDataAfterReadWhenAsked(bool bClearSlaveDataAfterRead)
+        {
+            m_modbus.ClearSlaveDataAfterRead(bClearSlaveDataAfterRead);
+            m_modbus.SetRegSlaveValue(1, 5, 123, 3);
+
+            Assert.Equal(new byte[] { 1, 3, 2, 0, 123 }, Exchange(1, 3, 0, 5, 0, 1));
+            Assert.Equal(new byte[] { 1, 3, 2, 0, (byte)(bClearSlaveDataAfterRead ? 0 : 123) }, Exchange(1, 3, 0, 5, 0, 1));
+        }
+
         [Fact]
         public void SlaveIgnoresOtherUnits()
         {

@@ -623,10 +623,12 @@ namespace ModbusLib
                                             if (functionCodeInPack != 4 && m_listRegValRecSlave.Count > 0) // если считывание по 03 функции и список уже готов, то посылаемые
                                             {
                                                 recvalForSlave = m_listRegValRecSlave[0];
+                                                if (m_bClearSlaveDataAfterRead) m_listRegValRecSlave.RemoveAt(0);
                                             }
                                             else if (m_listInputValRecSlave.Count > 0)
                                             {
                                                 recvalForSlave = m_listInputValRecSlave[0];
+                                                if (m_bClearSlaveDataAfterRead) m_listInputValRecSlave.RemoveAt(0);
                                             }
                                         }
                                         List<UInt16> list = new List<UInt16>();
