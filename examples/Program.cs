@@ -14,7 +14,8 @@ namespace ModbusExample
     {
         static int Main(string[] args)
         {
-            if (args.Length < 1 || (args[0] == "tcp" && args.Length < 3) || (args[0] == "rtu" && args.Length < 2))
+            if (args.Length < 1 || (args[0] == "tcp" && args.Length < 3) || (args[0] == "rtu" && args.Length < 2)
+                || (args[0] != "tcp" && args[0] != "rtu" && args[0] != "sim"))
             {
                 Console.WriteLine("Usage: ModbusExample tcp HOST PORT | rtu SERIALPORT | sim");
                 return 2;

@@ -312,11 +312,8 @@ namespace ModbusLib
                     return -1;
                 });
 
-                if (m_arRegValRequestedBeforeReadInTreatment == null)
-                {
-                    m_arRegValRequestedBeforeReadInTreatment = arRegVal;
-                }
-                m_arRegValRequestedBeforeReadInTreatment = m_arRegValRequestedBeforeReadInTreatment.Union(arRegVal).ToList();
+                // Only the registers still requested for this device
+                m_arRegValRequestedBeforeReadInTreatment = arRegVal;
                 m_arRegValRequestedBeforeReadInTreatment.Sort(delegate (ushort x, ushort y)
                 {
                     if (x == y)
@@ -425,7 +422,7 @@ namespace ModbusLib
             return null;
         }
 
-        public virtual byte[] EchoWriteReg(ushort nAddress, ushort nTypeWriteFunction, short nTransaction)
+        public virtual byte[] EchoWriteReg(ushort nAddress, ushort nTypeWriteFunction, short nTransaction, ushort nRegister, ushort nValue)
         {
             return null;
         }
@@ -684,18 +681,16 @@ namespace ModbusLib
             if (bufferToSend == null || bufferToSend.Length == 0)
                 return;
 
-            Thread threadEnqueueDataToSend = null;
-            if(!bReadOrWrite)
-                threadEnqueueDataToSend = new Thread(EnqueueReadDataToSend);
-            else
-                threadEnqueueDataToSend = new Thread(EnqueueWriteDataToSend);
-
             // Get param
             INFO_FOR_THREAD_TX dataToSend;
             dataToSend.bufferToSend = bufferToSend;
             dataToSend.nQBytesToWait = nQBytesToWait;
 
-            threadEnqueueDataToSend.Start(dataToSend);
+            // Enqueued here, in the order of the calls
+            if(!bReadOrWrite)
+                EnqueueReadDataToSend(dataToSend);
+            else
+                EnqueueWriteDataToSend(dataToSend);
         }
 
         protected void EnqueueReadDataToSend(object dataToSendObj)
@@ -1006,7 +1001,7 @@ namespace ModbusLib
                 {
                     Dictionary<int, int> mapRegValRecSlave = listRegSlaveVal[i];
                     Dictionary<int, int> mapRegRefTable = m_listRegInSlaveTableRead[i];
-                    for (short j = (short)(mapRegRefTable.Count - 1); j < 61 && nCptReadRef < nQRead; j++)
+                    for (short j = (short)mapRegRefTable.Count; j < 61 && nCptReadRef < nQRead; j++)
                     {
                         mapRegValRecSlave[GetKeyForRecVal(nSlaveAddress, 42000 + j)] = mapRegValRec[GetKeyForRecVal(nSlaveAddress, 42000 + (nQRead - 1 - (nCptReadRef++)))];
                         mapRegValRec[GetKeyForRecVal(nSlaveAddress, 42000 + (nQRead - 1 - (nCptReadRef - 1)))] = 0;

@@ -111,12 +111,16 @@ namespace ModbusLib
             return bufferTx;
         }
 
-        public override byte[] EchoWriteReg(ushort nAddress, ushort nTypeWriteFunction, short nTransaction)
+        public override byte[] EchoWriteReg(ushort nAddress, ushort nTypeWriteFunction, short nTransaction, ushort nRegister, ushort nValue)
         {
             byte[] bufferOut = new byte[8];
             short nByteOut = 0;
             bufferOut[nByteOut++] = (byte)nAddress;
             bufferOut[nByteOut++] = (byte)nTypeWriteFunction;
+            bufferOut[nByteOut++] = HighByte(nRegister);
+            bufferOut[nByteOut++] = LowByte(nRegister);
+            bufferOut[nByteOut++] = HighByte(nValue); // valeur (06) ou nombre de registres (16)
+            bufferOut[nByteOut++] = LowByte(nValue);
             ushort crc = 0xFFFF;
             for (short i = 0; i < nByteOut; i++)
             {
@@ -538,7 +542,7 @@ namespace ModbusLib
                                             break;
                                         }
 
-                                        bufferToWriteWhenMaster = EchoWriteReg((ushort)nSlaveAddress, (ushort)nCodeFunction, 0);
+                                        bufferToWriteWhenMaster = EchoWriteReg((ushort)nSlaveAddress, (ushort)nCodeFunction, 0, (ushort)nStartAddress, nRegVal);
                                         // Utilisation de l'adresse reçu complète : 40XXX ou 30XXX ou toute autre
                                         mapRegToValueReceived.Add(m_nOffsetAddress + nStartAddress, nRegVal);
                                         // Liste telle que 16 ou 6
@@ -585,7 +589,8 @@ namespace ModbusLib
 
                                             // Si on arrive ici, on a bien reçu tout le message 
                                             // du maitre : on renvoie le echo
-                                            bufferToWriteWhenMaster = EchoWriteReg((ushort)nSlaveAddress, (ushort)nCodeFunction, 0);
+                                            bufferToWriteWhenMaster = EchoWriteReg((ushort)nSlaveAddress, (ushort)nCodeFunction, 0,
+                                                (ushort)((bufferRx[2] * 256) + bufferRx[3]), (ushort)((bufferRx[4] * 256) + bufferRx[5]));
 
                                             Dictionary<int, int> mapRegToAdrRead = null;
                                             lock (m_lock)
@@ -606,7 +611,7 @@ namespace ModbusLib
                                                     m_listRegInSlaveTableWrite.RemoveAt(0);
                                             }
                                             // Ecrire les données dans MOdbus avec register - offset ou -
-                                            for (short i = 0; mapRegToAdrRead != null && i < nBytes; i += 2)
+                                            for (short i = 0; mapRegToAdrRead != null && i < nBytes && i / 2 < mapRegToAdrRead.Count; i += 2)
                                             {
                                                 ushort val = (ushort)((bufferRx[7 + i] * 256) + bufferRx[7 + i + 1]);
                                                 // Eviter les répétitions : par exemple si un équipement utilise
@@ -691,7 +696,7 @@ namespace ModbusLib
             }
             catch (System.TimeoutException exc)
             {
-                if (nIdPortOpen < 0)
+                if (nStart < nQBytesToWait)
                     sErrorMsg = "reception timeout " + exc.Message;
             }
             try
@@ -703,7 +708,7 @@ namespace ModbusLib
                 sErrorMsg = exc.Message;
                 nIdPortOpen = -2;
             }
-            if (nStart < nQBytesToWait)
+            if (nStart < nQBytesToWait && !(nStart == 5 && bufferRx[1] >= 0x80)) // une réponse d'exception (5 octets) est plus courte
                 nIdPortOpen = -2;
             return nIdPortOpen;
         }

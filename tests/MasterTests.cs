@@ -42,12 +42,14 @@ namespace ModbusLib.Tests
             }
         }
 
-        [Fact]
-        public void TcpMasterReportsDeviceException()
+        [Theory]
+        [InlineData("tcp")]
+        [InlineData("rtu")]
+        public void MasterReportsDeviceException(string sKind)
         {
-            using (Device device = Device.Start("tcp"))
+            using (Device device = Device.Start(sKind))
             {
-                Modbus modbus = Modbus.CreateModbus(Modbus.ModbusType.TCPIP);
+                Modbus modbus = Modbus.CreateModbus(sKind == "tcp" ? Modbus.ModbusType.TCPIP : Modbus.ModbusType.RTU);
                 ConcurrentQueue<ComExceptionEventArgs> queueException = new ConcurrentQueue<ComExceptionEventArgs>();
                 modbus.m_modbusEventHandler.RaiseComExceptionEvent += (sender, e) => queueException.Enqueue(e);
                 device.Initialize(modbus);
@@ -133,6 +135,12 @@ namespace ModbusLib.Tests
                 }
                 Assert.Equal(new List<(ushort, short)> { (40005, 3), (40050, 1), (40120, 1) }, listGroups);
                 Assert.False(modbus.IsAtLeastOneRegisterNotYetRead());
+                ushort nStart = 0;
+                short nQ = 0;
+                Assert.False(modbus.TreatGroupRegValRequestedBeforeRead(1, true, ref nStart, ref nQ));
+                Assert.False(modbus.GetRegisterValueReceived(2, 40300, ref nValue));
+                Assert.True(modbus.TreatGroupRegValRequestedBeforeRead(2, false, ref nStart, ref nQ));
+                Assert.Equal((40300, 1), (nStart, nQ));
 
                 Assert.True(Device.Until(() => modbus.GetValuesRange(1, 40005, 3) != null && modbus.GetValuesRange(1, 40050, 1) != null && modbus.GetValuesRange(1, 40120, 1) != null));
                 Assert.Equal(1006, modbus.GetValuesRange(1, 40005, 3)[40007]);

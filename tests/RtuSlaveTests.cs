@@ -68,24 +68,31 @@ namespace ModbusLib.Tests
             Assert.True(Device.Until(() => m_queueEvents.OfType<ComDataReadFromMasterEventArgs>().Any(e => e.SlaveAddress == 1)));
             Assert.Equal(new byte[] { 1, 4, 4, 1, 65, 0, 0 }, Exchange(9, false, 1, 4, 0, 5, 0, 2).Take(7));
 
-            Exchange(4, false, 1, 6, 0, 2, 0, 77);
+            Assert.Equal(new byte[] { 1, 6, 0, 2, 0, 77 }, Exchange(8, false, 1, 6, 0, 2, 0, 77).Take(6));
             Assert.True(Device.Until(() => m_queueEvents.OfType<ComWriteFromMasterEventArgs>().Any()));
             ComWriteFromMasterEventArgs write = m_queueEvents.OfType<ComWriteFromMasterEventArgs>().First();
             Assert.Equal((1, 40003, 77, 3), (write.SlaveAddress, write.Register, write.Value, write.TypeRegisters));
+
+            // more registers than the table line holds
+            Assert.Equal(new byte[] { 1, 16, 0, 5, 0, 3 }, Exchange(8, false, 1, 16, 0, 5, 0, 3, 6, 0, 1, 0, 2, 0, 3).Take(6));
         }
 
         [Fact]
         public void SlaveServesTableAndTakesWriteBack()
         {
             m_modbus.BuildTableSlave(1, 40010, 3, new List<ushort> { 40020 }, new List<ushort> { 99 });
+            m_modbus.BuildTableSlave(1, 40030, 2, new List<ushort>(), new List<ushort>());
+            m_modbus.BuildTableSlave(1, 40040, 1, new List<ushort>(), new List<ushort>()); // completes the second line
 
             Assert.Equal(new byte[] { 1, 3, 6, 0x9C, 0x4A, 0x9C, 0x4B, 0x9C, 0x4C }, Exchange(11, false, 1, 3, 0xA4, 0x10, 0, 3).Take(9));
             Assert.Equal(new byte[] { 1, 3, 4, 0x9C, 0x54, 0, 99 }, Exchange(9, false, 1, 3, 0xA4, 0x4D, 0, 2).Take(7));
 
-            Exchange(4, false, 1, 16, 0xA4, 0x10, 0, 3, 6, 0, 77, 0, 88, 0, 99);
+            Assert.Equal(new byte[] { 1, 16, 0xA4, 0x10, 0, 3 }, Exchange(8, false, 1, 16, 0xA4, 0x10, 0, 3, 6, 0, 77, 0, 88, 0, 99).Take(6));
             Assert.True(Device.Until(() => m_queueEvents.OfType<ComWriteMultiFromMasterEventArgs>().Any()));
             Assert.Equal(new Dictionary<int, int> { { 40010, 77 }, { 40011, 88 }, { 40012, 99 } },
                 m_queueEvents.OfType<ComWriteMultiFromMasterEventArgs>().First().mapRegValRec);
+
+            Assert.Equal(new byte[] { 1, 3, 6, 0x9C, 0x5E, 0x9C, 0x5F, 0x9C, 0x68 }, Exchange(11, false, 1, 3, 0xA4, 0x10, 0, 3).Take(9));
         }
 
         [Theory]

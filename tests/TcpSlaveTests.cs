@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace ModbusLib.Tests
@@ -38,22 +39,25 @@ namespace ModbusLib.Tests
                 catch (SocketException) { return false; }
             }, 10));
             using (client)
+                return Exchange(client.GetStream(), arUnitPdu);
+        }
+
+        /// <summary>Sends a request on a connection already open and returns the answer's PDU, empty if none</summary>
+        static byte[] Exchange(NetworkStream stream, params byte[] arUnitPdu)
+        {
+            stream.ReadTimeout = 1500;
+            byte[] arFrame = new byte[] { 0, 7, 0, 0, 0, (byte)arUnitPdu.Length }.Concat(arUnitPdu).ToArray();
+            stream.Write(arFrame, 0, arFrame.Length);
+            byte[] arAnswer = new byte[300];
+            int nRead = 0;
+            try
             {
-                NetworkStream stream = client.GetStream();
-                stream.ReadTimeout = 1500;
-                byte[] arFrame = new byte[] { 0, 7, 0, 0, 0, (byte)arUnitPdu.Length }.Concat(arUnitPdu).ToArray();
-                stream.Write(arFrame, 0, arFrame.Length);
-                byte[] arAnswer = new byte[300];
-                int nRead = 0;
-                try
-                {
-                    nRead = stream.Read(arAnswer, 0, arAnswer.Length);
-                }
-                catch (IOException) { }
-                if (nRead > 0)
-                    Assert.Equal(new byte[] { 0, 7, 0, 0 }, arAnswer.Take(4));
-                return arAnswer.Skip(6).Take(nRead - 6).ToArray();
+                nRead = stream.Read(arAnswer, 0, arAnswer.Length);
             }
+            catch (IOException) { }
+            if (nRead > 0)
+                Assert.Equal(new byte[] { 0, 7, 0, 0 }, arAnswer.Take(4));
+            return arAnswer.Skip(6).Take(nRead - 6).ToArray();
         }
 
         [Fact]
@@ -67,15 +71,33 @@ namespace ModbusLib.Tests
             Assert.Equal(new byte[] { 1, 4, 4, 1, 65, 0, 0 }, Exchange(1, 4, 0, 5, 0, 2));
             Assert.True(Device.Until(() => m_queueEvents.OfType<ComDataReadFromMasterEventArgs>().Count(e => e.SlaveAddress == 1) == 2));
 
-            Assert.Equal(new byte[] { 1, 6 }, Exchange(1, 6, 0, 2, 0, 77));
+            Assert.Equal(new byte[] { 1, 6, 0, 2, 0, 77 }, Exchange(1, 6, 0, 2, 0, 77));
             Assert.True(Device.Until(() => m_queueEvents.OfType<ComWriteFromMasterEventArgs>().Any()));
             ComWriteFromMasterEventArgs write = m_queueEvents.OfType<ComWriteFromMasterEventArgs>().First();
             Assert.Equal((1, 40003, 77, 3), (write.SlaveAddress, write.Register, write.Value, write.TypeRegisters));
 
-            Assert.Equal(new byte[] { 1, 16 }, Exchange(1, 16, 0, 2, 0, 3, 6, 0, 77, 0, 88, 0, 99));
+            Assert.Equal(new byte[] { 1, 16, 0, 2, 0, 3 }, Exchange(1, 16, 0, 2, 0, 3, 6, 0, 77, 0, 88, 0, 99));
             Assert.True(Device.Until(() => m_queueEvents.OfType<ComWriteMultiFromMasterEventArgs>().Any()));
             Assert.Equal(new Dictionary<int, int> { { 40003, 77 }, { 40004, 88 }, { 40005, 99 } },
                 m_queueEvents.OfType<ComWriteMultiFromMasterEventArgs>().First().mapRegValRec);
+        }
+
+        [Fact]
+        public void SlaveWithoutNumericAddressServesRequestsOnOneConnection()
+        {
+            m_modbus.EndCom();
+            m_modbus.Initialize("", m_nPort, true, new ushort[] { 1 });
+            m_modbus.SetRegSlaveValue(1, 5, 123, 3);
+            Assert.Equal(new byte[] { 1, 3, 2, 0, 123 }, Exchange(1, 3, 0, 5, 0, 1));
+
+            using (TcpClient client = new TcpClient("127.0.0.1", m_nPort))
+            {
+                NetworkStream stream = client.GetStream();
+                Assert.Equal(new byte[] { 1, 3, 2, 0, 123 }, Exchange(stream, 1, 3, 0, 5, 0, 1));
+                Thread.Sleep(1000); // the master is silent for longer than the slave's receive timeout
+                Assert.Equal(new byte[] { 1, 6, 0, 2, 0, 77 }, Exchange(stream, 1, 6, 0, 2, 0, 77));
+            }
+            Assert.Equal(new byte[] { 1, 3, 2, 0, 123 }, Exchange(1, 3, 0, 5, 0, 1));
         }
 
         [Theory]

@@ -146,9 +146,9 @@ namespace ModbusLib
 
             return msg;
         }
-        public override byte[] EchoWriteReg(UInt16 nAddress, UInt16 nTypeWriteFunction, Int16 nTransaction)
+        public override byte[] EchoWriteReg(UInt16 nAddress, UInt16 nTypeWriteFunction, Int16 nTransaction, UInt16 nRegister, UInt16 nValue)
         {
-            Byte[] msg = new byte[8];
+            Byte[] msg = new byte[12];
 
             Int16 nIndxInBuf = 0;
             msg[nIndxInBuf++] = HighByte((UInt16)nTransaction);
@@ -156,9 +156,13 @@ namespace ModbusLib
             msg[nIndxInBuf++] = 0x00;
             msg[nIndxInBuf++] = 0x00;
             msg[nIndxInBuf++] = 0x00;
-            msg[nIndxInBuf++] = 0x02; // Length
+            msg[nIndxInBuf++] = 0x06; // Length
             msg[nIndxInBuf++] = (byte)nAddress;
             msg[nIndxInBuf++] = (byte)nTypeWriteFunction;// Function code (write)
+            msg[nIndxInBuf++] = HighByte(nRegister);
+            msg[nIndxInBuf++] = LowByte(nRegister);
+            msg[nIndxInBuf++] = HighByte(nValue); // value (06) or number of registers (16)
+            msg[nIndxInBuf++] = LowByte(nValue);
 
             return msg;
         }
@@ -259,7 +263,8 @@ namespace ModbusLib
                     try
                     {
                         System.Net.IPAddress localhostAddressInList = new System.Net.IPAddress(0);
-                        System.Net.IPAddress.TryParse(infoForThreadTxRxTCPIP.sAddressHost, out localhostAddressInList);
+                        if (!System.Net.IPAddress.TryParse(infoForThreadTxRxTCPIP.sAddressHost, out localhostAddressInList))
+                            localhostAddressInList = new System.Net.IPAddress(0); // not a numeric address: listen on all interfaces
                         var localEndPoint = new System.Net.IPEndPoint(localhostAddressInList, infoForThreadTxRxTCPIP.nPort);
                         m_socket.Bind(localEndPoint);
                         m_socket.Listen(Int32.MaxValue);
@@ -436,7 +441,13 @@ namespace ModbusLib
                         nQByteToWait = (Int16)(INDEX_DEVICE_ADDRESS + 2);
                         try
                         {
-                            m_socketClient = m_socket.Accept(); // NB this is blocking method. A handler is created for communicating with the client.
+                            if (m_socketClient != m_socket && m_socket.Poll(0, System.Net.Sockets.SelectMode.SelectRead)) // another master is waiting: it takes over
+                            {
+                                m_socketClient.Close();
+                                m_socketClient = m_socket;
+                            }
+                            if (m_socketClient == m_socket) // no master connected: wait for one, else keep reading the connected one
+                                m_socketClient = m_socket.Accept(); // NB this is blocking method. A handler is created for communicating with the client.
                             status = 1;
                         }
                         catch (System.Net.Sockets.SocketException excSocket)
@@ -462,6 +473,11 @@ namespace ModbusLib
                             {
                                 if (status < 0)
                                     error = "Read Answer Error ";
+                                else if (arSlaveAddress != null) // the master closed its connection: accept the next one
+                                {
+                                    m_socketClient.Close();
+                                    m_socketClient = m_socket;
+                                }
                                 continue;
                             }
                             if (status < 0) status = 0;
@@ -477,7 +493,7 @@ namespace ModbusLib
                     catch (System.Net.Sockets.SocketException excSocket)
                     {
                         error = "Command Receive error " + excSocket.Message;
-                        bResetTcpConnection = false;
+                        bResetTcpConnection = (arSlaveAddress != null && excSocket.SocketErrorCode == System.Net.Sockets.SocketError.TimedOut); // slave: the connected master has sent nothing yet
                     }
                     catch (System.ObjectDisposedException excObjectDisposed)
                     {
@@ -683,7 +699,7 @@ namespace ModbusLib
                                         UInt16 nStartReg = (UInt16)(arrByteFromPort[INDEX_DEVICE_ADDRESS + 3] * 256 + arrByteFromPort[INDEX_DEVICE_ADDRESS + 4]);
                                         Dictionary<int, int> recvals = new Dictionary<int, int>();
                                         UInt16 value2 = (UInt16)(arrByteFromPort[INDEX_DEVICE_ADDRESS + 5] * 256 + arrByteFromPort[INDEX_DEVICE_ADDRESS + 6]);
-                                        answer_from_previous_cycle = EchoWriteReg((UInt16)nServerAddress, (UInt16)functionCodeInPack, counter);
+                                        answer_from_previous_cycle = EchoWriteReg((UInt16)nServerAddress, (UInt16)functionCodeInPack, counter, nStartReg, value2);
 
                                         recvals.Add(m_nOffsetAddress + nStartReg, value2);
                                         modbusEventHandler.ComDataRxEvent(recvals, 6, nServerAddress, counter);
@@ -766,7 +782,7 @@ namespace ModbusLib
 
                                         if (status >= 0) // если транспортный уровень не дал сбоку
                                         {
-                                            answer_from_previous_cycle = EchoWriteReg((UInt16)nServerAddress, (UInt16)functionCodeInPack, counter);
+                                            answer_from_previous_cycle = EchoWriteReg((UInt16)nServerAddress, (UInt16)functionCodeInPack, counter, nStartReg16, (UInt16)(arrByteFromPort[5] * 256 + arrByteFromPort[6]));
                                             for (Int16 iCntRegOfAns = 0; iCntRegOfAns < width; iCntRegOfAns += 2)
                                             {
                                                 UInt16 reg = (UInt16)(arrByteFromPort[7 + iCntRegOfAns] * 256
@@ -865,8 +881,8 @@ namespace ModbusLib
             foreach (Byte[] b in UDPanswers)
                 if (b != null)
                 {
-                    if (b.Length < 20 || b[4] != 128) break;
-                    if (b[5] != 16) return;
+                    if (b.Length < 20 || b[4] != 128) continue;
+                    if (b[5] != 16) continue;
                     string sAlias = "", sInterface = "", Mac = "", Address = "";
                     ModbusEventHandler modbusEventHandler;
                     for (Int16 j = 6; j <= 7; j++) sAlias += string.Format("{0:X} ", b[j]);
