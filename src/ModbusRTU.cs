@@ -233,42 +233,42 @@ namespace ModbusLib
                 int nSleepTime = (arSlaveAddress == null) ? 30 : 90;
 
                 byte[] bufferToWriteWhenMaster = null;
-                int nIdPortOpen = 0;
-                string sErrorMsgIdPortOpen = "";
+                int nStatus = 0;
+                string sErrorMsg = "";
                 // Ouvrir le port
                 try
                 {
                     serialPort.Open();
-                    nIdPortOpen = 1;
+                    nStatus = 1;
                 }
                 catch (InvalidOperationException except)
                 {
-                    sErrorMsgIdPortOpen = "Modbus Open serial port error " + except.Message;
-                    nIdPortOpen = -10;
+                    sErrorMsg = "Modbus Open serial port error " + except.Message;
+                    nStatus = -10;
                 }
                 catch (ArgumentOutOfRangeException except)
                 {
-                    sErrorMsgIdPortOpen = "Modbus Open serial port error " + except.Message;
-                    nIdPortOpen = -11;
+                    sErrorMsg = "Modbus Open serial port error " + except.Message;
+                    nStatus = -11;
                 }
                 catch (ArgumentException except)
                 {
-                    sErrorMsgIdPortOpen = "Modbus Open serial port error " + except.Message;
-                    nIdPortOpen = -12;
+                    sErrorMsg = "Modbus Open serial port error " + except.Message;
+                    nStatus = -12;
                 }
                 catch (System.IO.IOException except)
                 {
-                    sErrorMsgIdPortOpen = "Modbus Open serial port error " + except.Message;
-                    nIdPortOpen = -13;
+                    sErrorMsg = "Modbus Open serial port error " + except.Message;
+                    nStatus = -13;
                 }
                 catch (UnauthorizedAccessException except)
                 {
-                    sErrorMsgIdPortOpen = "Modbus Open serial port error " + except.Message;
-                    nIdPortOpen = -14;
+                    sErrorMsg = "Modbus Open serial port error " + except.Message;
+                    nStatus = -14;
                 }
 
-                if (nIdPortOpen < 0)
-                    modbusEventHandler.ComExceptionEvent(sErrorMsgIdPortOpen, (short)nIdPortOpen);
+                if (nStatus < 0)
+                    modbusEventHandler.ComExceptionEvent(sErrorMsg, (short)nStatus);
 
                 DateTime dtNow = DateTime.Now;
                 // -------------------------------------------
@@ -327,8 +327,8 @@ namespace ModbusLib
                         }
 
                         // idEmit <= 0 pour erreur
-                        sErrorMsgIdPortOpen = "";
-                        nIdPortOpen = -2;
+                        sErrorMsg = "";
+                        nStatus = -2;
                         // 2.3) Il y a à emettre, l'émettre sur le port
                         if (valsToSend != null && valsToSend.Length > 0)
                         {
@@ -339,37 +339,37 @@ namespace ModbusLib
                                     (DateTime.Now - dtNow).TotalMilliseconds < (2 * nTransmissionTime))
                                     Thread.Sleep(0);
                                 serialPort.Write(valsToSend, 0, valsToSend.Length);
-                                nIdPortOpen = 1;
+                                nStatus = 1;
                             }
                             catch (System.IO.IOException exc)
                             {
-                                sErrorMsgIdPortOpen = exc.Message;
+                                sErrorMsg = exc.Message;
                             }
                             catch (System.ArgumentNullException exc)
                             {
-                                sErrorMsgIdPortOpen = "The buffer passed is null " + exc.Message;
+                                sErrorMsg = "The buffer passed is null " + exc.Message;
                             }
                             catch (System.InvalidOperationException exc)
                             {
-                                sErrorMsgIdPortOpen = "The specified port is not open " + exc.Message;
+                                sErrorMsg = "The specified port is not open " + exc.Message;
                             }
                             catch (System.ArgumentOutOfRangeException exc)
                             {
-                                sErrorMsgIdPortOpen = "The offset or count parameters are outside a valid region of the buffer being passed. Either offset or count is less than zero " + exc.Message;
+                                sErrorMsg = "The offset or count parameters are outside a valid region of the buffer being passed. Either offset or count is less than zero " + exc.Message;
                             }
                             catch (System.ArgumentException exc)
                             {
-                                sErrorMsgIdPortOpen = "offset plus count is greater than the length of the buffer " + exc.Message;
+                                sErrorMsg = "offset plus count is greater than the length of the buffer " + exc.Message;
                             }
                             catch (System.TimeoutException exc)
                             {
-                                sErrorMsgIdPortOpen = exc.Message;
+                                sErrorMsg = exc.Message;
                             }
 
-                            if (nIdPortOpen < 0)
-                                modbusEventHandler.ComExceptionEvent(sErrorMsgIdPortOpen, (short)nIdPortOpen);
+                            if (nStatus < 0)
+                                modbusEventHandler.ComExceptionEvent(sErrorMsg, (short)nStatus);
                             dtNow = DateTime.Now;
-                            if (nIdPortOpen <= 0)
+                            if (nStatus <= 0)
                             {
                                 Thread.Sleep(nSleepTime);
                                 continue;
@@ -377,17 +377,17 @@ namespace ModbusLib
                         } // Fin if(valsToSend != null)
                     }
 
-                    sErrorMsgIdPortOpen = "";
-                    nIdPortOpen = -2;
+                    sErrorMsg = "";
+                    nStatus = -2;
                     if (arSlaveAddress != null)
                         nQByteToWaitAfterSend = 8;
                     byte[] bufferRx = new byte[(int)nQByteToWaitAfterSend];
-                    nIdPortOpen = ReadSerialPort(serialPort, nQByteToWaitAfterSend, bufferRx, 0, ref sErrorMsgIdPortOpen);
-                    if (nIdPortOpen >= 0)
+                    nStatus = ReadSerialPort(serialPort, nQByteToWaitAfterSend, bufferRx, 0, ref sErrorMsg);
+                    if (nStatus >= 0)
                     {
                         //  Cas d'une Réponse MODBUS à un Write : adresse|10 ou 16 ou 06|....
                         //                                          ou : adresse|90 ou 80 ou 86|codeErr|....
-                        if (nIdPortOpen >= 3 && arSlaveAddress == null)
+                        if (nStatus >= 3 && arSlaveAddress == null)
                         {
                             //  le nouveau : adresse|10 ou 06....     
                             int nAddressOut = valsToSend[0];
@@ -396,15 +396,15 @@ namespace ModbusLib
                             int nCodeFunctionIn = bufferRx[1];
                             if ((nAddressOut == nAddressIn) && (nCodeFunctionOut == nCodeFunctionIn))
                             {
-                                ushort crcReceived = (ushort)((bufferRx[nIdPortOpen - 1] * 256) + bufferRx[nIdPortOpen - 2]);
+                                ushort crcReceived = (ushort)((bufferRx[nStatus - 1] * 256) + bufferRx[nStatus - 2]);
                                 ushort crc = 0xFFFF;
                                 crc = update_crc_16(crc, (char)bufferRx[0]);
-                                for (short i = 1; i < nIdPortOpen - 2; i++)
+                                for (short i = 1; i < nStatus - 2; i++)
                                     crc = update_crc_16(crc, (char)bufferRx[i]);
                                 if (crc != crcReceived)
                                 {
-                                    sErrorMsgIdPortOpen = "Modbus communication error CRC error on reception";
-                                    nIdPortOpen = -3;
+                                    sErrorMsg = "Modbus communication error CRC error on reception";
+                                    nStatus = -3;
                                 }
                                 else
                                 {
@@ -449,19 +449,19 @@ namespace ModbusLib
                                 // Echo : |90|code
                                 if (nCodeFunctionIn == (nCodeFunctionOut + 128))
                                 {
-                                    sErrorMsgIdPortOpen = "Modbus communication error: " + GetExceptionCode(bufferRx[2]);
-                                    nIdPortOpen = -4;
+                                    sErrorMsg = "Modbus communication error: " + GetExceptionCode(bufferRx[2]);
+                                    nStatus = -4;
                                 }
                                 else
                                 {
-                                    sErrorMsgIdPortOpen = String.Format("Modbus communication error: " +
+                                    sErrorMsg = String.Format("Modbus communication error: " +
                                         "Unexcpected reception. Received address = {0}, received code = {1}", nAddressIn, nCodeFunctionIn);
-                                    nIdPortOpen = -1;
+                                    nStatus = -1;
                                 }
                             }
                         }
 
-                        if (nIdPortOpen >= nQByteToWaitAfterSend && arSlaveAddress != null)
+                        if (nStatus >= nQByteToWaitAfterSend && arSlaveAddress != null)
                         {
                             short nSlaveAddress = -1;
                             foreach (ushort sa in arSlaveAddress)
@@ -490,8 +490,8 @@ namespace ModbusLib
                                             crc = update_crc_16(crc, (char)bufferRx[i]);
                                         if (crc != crcReceived)
                                         {
-                                            sErrorMsgIdPortOpen = "Modbus communication error CRC error on reception";
-                                            nIdPortOpen = -3;
+                                            sErrorMsg = "Modbus communication error CRC error on reception";
+                                            nStatus = -3;
                                             break;
                                         }
 
@@ -537,8 +537,8 @@ namespace ModbusLib
                                             crc = update_crc_16(crc, (char)bufferRx[i]);
                                         if (crc != crcReceived)
                                         {
-                                            sErrorMsgIdPortOpen = "Modbus communication error CRC error on reception";
-                                            nIdPortOpen = -3;
+                                            sErrorMsg = "Modbus communication error CRC error on reception";
+                                            nStatus = -3;
                                             break;
                                         }
 
@@ -560,10 +560,10 @@ namespace ModbusLib
                                         // Reste à lire : les données et la CRC, moins l'octet déjà reçu
                                         {
                                             byte[] bufferRead2 = new byte[nBytes + 2 - 1];
-                                            nIdPortOpen = ReadSerialPort(serialPort, (short)bufferRead2.Length, bufferRead2, 0, ref sErrorMsgIdPortOpen);
-                                            if (nIdPortOpen < 0)
+                                            nStatus = ReadSerialPort(serialPort, (short)bufferRead2.Length, bufferRead2, 0, ref sErrorMsg);
+                                            if (nStatus < 0)
                                             {
-                                                sErrorMsgIdPortOpen = "Master 0x10 error";
+                                                sErrorMsg = "Master 0x10 error";
                                                 break;
                                             }
 
@@ -582,8 +582,8 @@ namespace ModbusLib
                                                 crc = update_crc_16(crc, (char)bufferRx[i]);
                                             if (crc != crcReceived)
                                             {
-                                                sErrorMsgIdPortOpen = "Modbus communication error CRC error on reception";
-                                                nIdPortOpen = -3;
+                                                sErrorMsg = "Modbus communication error CRC error on reception";
+                                                nStatus = -3;
                                                 break;
                                             }
 
@@ -632,7 +632,7 @@ namespace ModbusLib
                             }   // Fin Switch
                         } // Fin if(messageReceived)
 
-                        modbusEventHandler.ComExceptionEvent(sErrorMsgIdPortOpen, (short)nIdPortOpen);
+                        modbusEventHandler.ComExceptionEvent(sErrorMsg, (short)nStatus);
                         Thread.Sleep(nSleepTime);
                     }
                 }// fin while (m_bThreadRun && !m_bResetCom && serialPort.IsOpen)
@@ -660,7 +660,7 @@ namespace ModbusLib
         {
             if (serialPort == null || bufferRx == null || bufferRx.Length == 0)
                 return -2;
-            int nIdPortOpen = 0;
+            int nStatus = 0;
             int nInitialReadTimeout = serialPort.ReadTimeout;
             //  correction du bug de .net
             if (nReadTimeout >= 0)
@@ -670,7 +670,7 @@ namespace ModbusLib
                 do
                 {
                     int nQBytesRead = serialPort.Read(bufferRx, nStart, nQBytesToWait - nStart);
-                    nIdPortOpen += nQBytesRead;
+                    nStatus += nQBytesRead;
                     nStart += nQBytesRead;
                 } while (nStart < nQBytesToWait);
             }
@@ -706,11 +706,11 @@ namespace ModbusLib
             catch (System.IO.IOException exc)
             {
                 sErrorMsg = exc.Message;
-                nIdPortOpen = -2;
+                nStatus = -2;
             }
             if (nStart < nQBytesToWait && !(nStart == 5 && bufferRx[1] >= 0x80)) // une réponse d'exception (5 octets) est plus courte
-                nIdPortOpen = -2;
-            return nIdPortOpen;
+                nStatus = -2;
+            return nStatus;
         }
     }
 }
