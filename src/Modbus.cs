@@ -749,13 +749,13 @@ namespace ModbusLib
         // Received a response of "Write reg" from server etc.
         void modbus_ComDataRxEvent(Object sender, ComDataRxEventArgs e)
         {
-            ushort nfunctionCode = 0x03;
+            ushort nFunctionCode = 0x03;
             Dictionary<int, int> mapRegValRecToRead = this.m_mapRegValRec;
 
             if (e.FunctionCode == 0x04)
             {
                 mapRegValRecToRead = this.m_mapInputValRec;
-                nfunctionCode = 0x04;
+                nFunctionCode = 0x04;
             }
 
             // For RTU ((Master reading registers to slave) OR (Slave receiving registers from master))
@@ -809,7 +809,7 @@ namespace ModbusLib
                         else
                             mapRegValRecToRead[reg.Key] = reg.Value;                        
                     }
-                    m_modbusEventHandler.ComWriteFromMasterEvent((ushort)e.SlaveAddress, nReg, nRegVal, nfunctionCode);
+                    m_modbusEventHandler.ComWriteFromMasterEvent((ushort)e.SlaveAddress, nReg, nRegVal, nFunctionCode);
                 }
                 // If RTU/TCP/IP Master asking for writing registers to device with address e.SlaveAddress
                 else if (e.FunctionCode == 0x10)
@@ -822,7 +822,7 @@ namespace ModbusLib
                         else
                             mapRegValRecToRead[nKeyRegVal] = reg.Value;                        
                     }
-                    m_modbusEventHandler.ComWriteMultiFromMasterEvent((ushort)e.SlaveAddress, new Dictionary<int,int>(e.mapRegValRec), nfunctionCode);
+                    m_modbusEventHandler.ComWriteMultiFromMasterEvent((ushort)e.SlaveAddress, new Dictionary<int,int>(e.mapRegValRec), nFunctionCode);
                 }
             }
         }
@@ -948,20 +948,20 @@ namespace ModbusLib
             }
 
             // Fill write table
-            short k2=0;
+            short nCptBulkWrite=0;
             short nQWrite = 0;
             for (short j = 0; j < arRegsNumWriteToMaster.Count; j++)
             {
-                mapRegValRecToMaster.Add((ushort)(42061 + (k2++)), arRegsNumWriteToMaster[j]);
-                mapRegValRecToMaster.Add((ushort)(42061 + (k2++)), arRegsValWriteToMaster[j]);
+                mapRegValRecToMaster.Add((ushort)(42061 + (nCptBulkWrite++)), arRegsNumWriteToMaster[j]);
+                mapRegValRecToMaster.Add((ushort)(42061 + (nCptBulkWrite++)), arRegsValWriteToMaster[j]);
                 nQWrite++;
             }
 
             // Fill end with empty registers
-            for (short j = k2; j < 61; j++)
+            for (short j = nCptBulkWrite; j < 61; j++)
             {
                 mapRegValRecToMaster.Add((ushort)(42061 + j), (ushort)0);
-                k2++;
+                nCptBulkWrite++;
             }
 
             SetRegSlaveValueBulk(nSlaveAddress, mapRegValRecToMaster, 3, nQRead, nQWrite);

@@ -172,14 +172,14 @@ namespace ModbusLib
         /// Méthoode permettant construire la liste des valeurs à Echoer
         /// selon le nRegisterToRead à partir de la variable valToWriteToModbus
         /// </summary>
-        /// <param name="nRegisterToWrite"></param>
-        protected List<ushort> BuildValuesToEchoRead(ushort nAddress, short nFunctionCode, ushort nQreg)
+        /// <param name="nShiftedStartReg"></param>
+        protected List<ushort> BuildValuesToEchoRead(ushort nShiftedStartReg, short nFunctionCode, ushort nQreg)
         {
             List<ushort> listValsToEcho = new List<ushort>();
             for (short i = 0; i < nQreg; i++)
             {
                 ushort nVal = 0;
-                ushort nAddressReg = (ushort)(nAddress + i + m_nOffsetAddress);
+                ushort nAddressReg = (ushort)(nShiftedStartReg + i + m_nOffsetAddress);
                 if (m_mapRegisterToValueSim.ContainsKey(nAddressReg))
                     nVal = m_mapRegisterToValueSim[nAddressReg];
                 listValsToEcho.Add(nVal);

@@ -533,10 +533,10 @@ namespace ModbusLib
                         {
                             if (arSlaveAddress == null)
                             {
-                                int AddressDeviceInPack = arrByteForWrite[INDEX_DEVICE_ADDRESS];// <<< addressInPackage;
-                                int AddressDeviceRespondInPack = arrByteFromPort[INDEX_DEVICE_ADDRESS];// <<< addressInPackage;
-                                int functionCodeInPack = arrByteForWrite[INDEX_DEVICE_ADDRESS + 1];// <<< functionCodeInPack;
-                                int functionCodeInPackIncomeAnswer = arrByteFromPort[INDEX_DEVICE_ADDRESS + 1];// <<< functionCodeInPack;
+                                int AddressDeviceInPack = arrByteForWrite[INDEX_DEVICE_ADDRESS];
+                                int AddressDeviceRespondInPack = arrByteFromPort[INDEX_DEVICE_ADDRESS];
+                                int functionCodeInPack = arrByteForWrite[INDEX_DEVICE_ADDRESS + 1];
+                                int functionCodeInPackIncomeAnswer = arrByteFromPort[INDEX_DEVICE_ADDRESS + 1];
                                 if (status != -1 && AddressDeviceInPack == AddressDeviceRespondInPack && functionCodeInPack == functionCodeInPackIncomeAnswer)
                                 {
                                     switch (functionCodeInPack)
@@ -593,8 +593,8 @@ namespace ModbusLib
                                     }
                                 if (nServerAddress < 0) continue;
 
-                                int AddressDeviceInPack = arrByteFromPort[INDEX_DEVICE_ADDRESS];// <<< addressInPackage;
-                                int functionCodeInPack = arrByteFromPort[INDEX_DEVICE_ADDRESS + 1];// <<< functionCodeInPack;
+                                int AddressDeviceInPack = arrByteFromPort[INDEX_DEVICE_ADDRESS];
+                                int functionCodeInPack = arrByteFromPort[INDEX_DEVICE_ADDRESS + 1];
                                 switch (functionCodeInPack)
                                 {
                                     case 3: // запись данных без флэша
@@ -698,10 +698,10 @@ namespace ModbusLib
 
                                         UInt16 nStartReg = (UInt16)(arrByteFromPort[INDEX_DEVICE_ADDRESS + 3] * 256 + arrByteFromPort[INDEX_DEVICE_ADDRESS + 4]);
                                         Dictionary<int, int> recvals = new Dictionary<int, int>();
-                                        UInt16 value2 = (UInt16)(arrByteFromPort[INDEX_DEVICE_ADDRESS + 5] * 256 + arrByteFromPort[INDEX_DEVICE_ADDRESS + 6]);
-                                        answer_from_previous_cycle = EchoWriteReg((UInt16)nServerAddress, (UInt16)functionCodeInPack, counter, nStartReg, value2);
+                                        UInt16 nValue = (UInt16)(arrByteFromPort[INDEX_DEVICE_ADDRESS + 5] * 256 + arrByteFromPort[INDEX_DEVICE_ADDRESS + 6]);
+                                        answer_from_previous_cycle = EchoWriteReg((UInt16)nServerAddress, (UInt16)functionCodeInPack, counter, nStartReg, nValue);
 
-                                        recvals.Add(m_nOffsetAddress + nStartReg, value2);
+                                        recvals.Add(m_nOffsetAddress + nStartReg, nValue);
                                         modbusEventHandler.ComDataRxEvent(recvals, 6, nServerAddress, counter);
                                         break;
 
@@ -744,9 +744,9 @@ namespace ModbusLib
                                         width += arrByteFromPort[INDEX_DEVICE_ADDRESS + 7];
 
                                         byte[] newarrByteFromPort = new byte[7 + width + 2];
-                                        for (Int16 iii = 0; iii <= 6; iii++)
+                                        for (Int16 i = 0; i <= 6; i++)
                                         {
-                                            newarrByteFromPort[iii] = arrByteFromPort[INDEX_DEVICE_ADDRESS + iii];
+                                            newarrByteFromPort[i] = arrByteFromPort[INDEX_DEVICE_ADDRESS + i];
                                         }
                                         arrByteFromPort = newarrByteFromPort;
 
