@@ -314,14 +314,6 @@ namespace ModbusLib
 
                 // Only the registers still requested for this device
                 m_arRegValRequestedBeforeReadInTreatment = arRegVal;
-                m_arRegValRequestedBeforeReadInTreatment.Sort(delegate (ushort x, ushort y)
-                {
-                    if (x == y)
-                        return 0;
-                    else if (x.CompareTo(y) > 0)
-                        return 1;
-                    return -1;
-                });
                 for (short i = 0; i < m_arRegValRequestedBeforeReadInTreatment.Count; i++)
                 {
                     if (m_arGroupRegValRequestedBeforeRead.Count == 0 ||
@@ -943,7 +935,7 @@ namespace ModbusLib
             // Fill internal read register to 0
             for (short j = nCptBulkRead;  j < 61; j++)
             {
-                mapRegValRecToMaster.Add((ushort)(42000 + j), (ushort)0);
+                mapRegValRecToMaster.Add((ushort)(42000 + j), 0);
                 nCptBulkRead++;
             }
 
@@ -960,7 +952,7 @@ namespace ModbusLib
             // Fill end with empty registers
             for (short j = nCptBulkWrite; j < 61; j++)
             {
-                mapRegValRecToMaster.Add((ushort)(42061 + j), (ushort)0);
+                mapRegValRecToMaster.Add((ushort)(42061 + j), 0);
                 nCptBulkWrite++;
             }
 

@@ -71,7 +71,7 @@ namespace ModbusLib
             byte[] bytesToSend = new byte[8];
             short nQByteToSend = 0;
             bytesToSend[nQByteToSend++] = (byte)nAddress;
-            bytesToSend[nQByteToSend++] = (byte)6;
+            bytesToSend[nQByteToSend++] = 6;
             bytesToSend[nQByteToSend++] = HighByte(nShiftedRegList);
             bytesToSend[nQByteToSend++] = LowByte(nShiftedRegList);
             bytesToSend[nQByteToSend++] = HighByte((ushort)nValue);
@@ -381,7 +381,7 @@ namespace ModbusLib
                     nStatus = -2;
                     if (arSlaveAddress != null)
                         nQByteToWaitAfterSend = 8;
-                    byte[] bufferRx = new byte[(int)nQByteToWaitAfterSend];
+                    byte[] bufferRx = new byte[nQByteToWaitAfterSend];
                     nStatus = ReadSerialPort(serialPort, nQByteToWaitAfterSend, bufferRx, 0, ref sErrorMsg);
                     if (nStatus >= 0)
                     {
@@ -417,7 +417,7 @@ namespace ModbusLib
                                             {
                                                 // les données arrive dans l'ordre.
                                                 ushort nQByte = bufferRx[2];
-                                                int nAdrReg = (ushort)((valsToSend[2] * 256) + valsToSend[3]);
+                                                int nAdrReg = (valsToSend[2] * 256) + valsToSend[3];
                                                 Dictionary<int, int> mapRegisterToValueRx = new Dictionary<int, int>();
                                                 for (short i = 0; i < nQByte; i += 2)
                                                 {
@@ -466,7 +466,7 @@ namespace ModbusLib
                             short nSlaveAddress = -1;
                             foreach (ushort sa in arSlaveAddress)
                             {
-                                if (sa > 0 && sa == (ushort)bufferRx[0])
+                                if (sa > 0 && sa == bufferRx[0])
                                 {
                                     nSlaveAddress = (short)sa;
                                     break;
@@ -527,7 +527,7 @@ namespace ModbusLib
                                     }
                                 case 6:     // Write Register
                                     {
-                                        int nStartAddress = (ushort)((bufferRx[2] * 256) + bufferRx[3]);
+                                        int nStartAddress = (bufferRx[2] * 256) + bufferRx[3];
                                         Dictionary<int, int> mapRegToValueReceived = new Dictionary<int, int>();
                                         ushort nRegVal = (ushort)((bufferRx[4] * 256) + bufferRx[5]);
                                         ushort crcReceived = (ushort)((bufferRx[7] * 256) + bufferRx[6]);

@@ -29,10 +29,8 @@ namespace ModbusLib
                     byte[] data = new byte[4];
                     if (fileStream.Read(data, 0, data.Length) != data.Length)
                         break;
-                    ushort key = 0;
-                    ushort val = 0;
-                    key = (ushort)((data[0] << 8) + data[1]);
-                    val = (ushort)((data[2] << 8) + data[3]);
+                    ushort key = (ushort)((data[0] << 8) + data[1]);
+                    ushort val = (ushort)((data[2] << 8) + data[3]);
                     if (m_mapRegisterToValueSim.ContainsKey(key))
                         m_mapRegisterToValueSim[key] = val;
                     else

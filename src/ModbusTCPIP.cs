@@ -58,7 +58,7 @@ namespace ModbusLib
 
             m_bSlave = (arSlaveAddress != null && arSlaveAddress.Length > 0);
 
-            Initialize((object)infoForThreadTxRxTCPIP);
+            Initialize(infoForThreadTxRxTCPIP);
             return 1;
         }
 
@@ -543,14 +543,14 @@ namespace ModbusLib
                                     {
                                         case 3:
                                         case 4: // discovery
-                                            Int32 nByteAfterNQByte = (Int32)arrByteFromPort[INDEX_DEVICE_ADDRESS + 2];
+                                            Int32 nByteAfterNQByte = arrByteFromPort[INDEX_DEVICE_ADDRESS + 2];
                                             int nStartRegInByteArray = arrByteForWrite[INDEX_DEVICE_ADDRESS + 2] * 256 + arrByteForWrite[INDEX_DEVICE_ADDRESS + 3];
 
                                             Dictionary<int, int> readed_vals = new Dictionary<int, int>(); // register -> value
                                             for (Int32 nCntByte = 0; nCntByte < nByteAfterNQByte && nCntByte + INDEX_DEVICE_ADDRESS + 4 < arrByteFromPort.Length; nCntByte += 2)
                                             {
-                                                int nVal = (int)(arrByteFromPort[INDEX_DEVICE_ADDRESS + 3 + nCntByte] * 256)
-                                                        + (int)(arrByteFromPort[INDEX_DEVICE_ADDRESS + 3 + nCntByte + 1]);
+                                                int nVal = arrByteFromPort[INDEX_DEVICE_ADDRESS + 3 + nCntByte] * 256
+                                                        + arrByteFromPort[INDEX_DEVICE_ADDRESS + 3 + nCntByte + 1];
                                                
                                                 int keyForRecVal = Modbus.GetKeyForRecVal(arrByteForWrite[INDEX_DEVICE_ADDRESS],
                                                 m_nOffsetAddress + nStartRegInByteArray + nCntByte / 2);
@@ -601,7 +601,7 @@ namespace ModbusLib
                                     case 4: // запись данных с флэшем
                                         try
                                         {
-                                            status = m_socketClient.Receive(arrByteFromPort, status, (Int16)(arrByteFromPort.Length - status), System.Net.Sockets.SocketFlags.None);
+                                            status = m_socketClient.Receive(arrByteFromPort, status, arrByteFromPort.Length - status, System.Net.Sockets.SocketFlags.None);
                                         }
                                         catch (System.ArgumentNullException excArgNull)
                                         {
@@ -667,7 +667,7 @@ namespace ModbusLib
                                     case 6:
                                         try
                                         {
-                                            status = m_socketClient.Receive(arrByteFromPort, status, (Int16)(arrByteFromPort.Length - status), System.Net.Sockets.SocketFlags.None);
+                                            status = m_socketClient.Receive(arrByteFromPort, status, arrByteFromPort.Length - status, System.Net.Sockets.SocketFlags.None);
                                         }
                                         catch (System.ArgumentNullException excArgNull)
                                         {
@@ -740,8 +740,7 @@ namespace ModbusLib
                                         UInt16 nStartReg16 = (UInt16)(arrByteFromPort[INDEX_DEVICE_ADDRESS + 3] * 256 + arrByteFromPort[INDEX_DEVICE_ADDRESS + 4]);
 
                                         Dictionary<int, int> recvals16 = new Dictionary<int, int>();
-                                        Int16 width = 0;
-                                        width += arrByteFromPort[INDEX_DEVICE_ADDRESS + 7];
+                                        Int16 width = arrByteFromPort[INDEX_DEVICE_ADDRESS + 7];
 
                                         byte[] newarrByteFromPort = new byte[7 + width + 2];
                                         for (Int16 i = 0; i <= 6; i++)
@@ -752,7 +751,7 @@ namespace ModbusLib
 
                                         try
                                         {
-                                            status = m_socketClient.Receive(arrByteFromPort, 7, (Int16)(width + 2), System.Net.Sockets.SocketFlags.None);
+                                            status = m_socketClient.Receive(arrByteFromPort, 7, width + 2, System.Net.Sockets.SocketFlags.None);
                                         }
                                         catch (System.ArgumentNullException excArgNull)
                                         {
